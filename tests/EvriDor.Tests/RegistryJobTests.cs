@@ -1,0 +1,109 @@
+using Microsoft.Win32;
+using System.Net.Sockets;
+using System.Xml;
+using Xunit;
+
+namespace EvriDor.Tests
+{
+    [Collection("service")]
+    public class RegistryJobTests
+    {
+        const string External = @"SOFTWARE\Microsoft\Virtual Machine\External";
+        readonly Service service;
+
+        // A call that fails leaves its key open, and Mono's registry still finds an open key
+        // after it is deleted: such calls go to the Guest key, which no test deletes.
+
+        // The integration services and setup create these keys on a real guest.
+        public RegistryJobTests(Service service)
+        {
+            this.service = service;
+            foreach (string key in new[] { External, @"SOFTWARE\Microsoft\Virtual Machine\Guest", @"SOFTWARE\EvriDor\HyperVComponent" })
+                Registry.LocalMachine.CreateSubKey(key).Close();
+        }
+
+        static void AssertReply(XmlElement reply, string result, string description)
+        {
+            Assert.Equal(result, reply["result"].InnerText);
+            Assert.Equal(description, reply["description"].InnerText);
+        }
+
+        [Fact]
+        public void WelcomeThenOneXmlReplyAndClose()
+        {
+            string text = Service.Exchange("ValueCount");
+            Assert.StartsWith("connected\r\n.\r\n<Command><action>command-result</action><result>True</result><hc-error-number>1</hc-error-number><description>", text);
+            Assert.EndsWith("</description></Command>\r\n.\r\n", text);
+        }
+
+        [Fact]
+        public void UnknownCommandAndTooFewArgumentsAnswerFalse()
+        {
+            AssertReply(Service.Send("Bogus"), "False", "Unknown command: Bogus");
+            AssertReply(Service.Send("Write", "name", "value"), "False", "Too few arguments for Write");
+            AssertReply(Service.Send("Write", "name", "value", "maybe"), "False", "String was not recognized as a valid Boolean.");
+        }
+
+        [Fact]
+        public void WriteThenReadExternalAndGuest()
+        {
+            AssertReply(Service.Send("Write", "Name", "external", "true"), "True", "");
+            AssertReply(Service.Send("Write", "Name", "guest", "false"), "True", "");
+            AssertReply(Service.Send("Read", "Name"), "True", "external");
+            AssertReply(Service.Send("Read", "Name", "true"), "True", "external");
+            AssertReply(Service.Send("Read", "Name", "false"), "True", "guest");
+            AssertReply(Service.Send("Read", "Missing", "false"), "True", "");
+        }
+
+        [Fact]
+        public void DeleteKeyOfPresentMissingValueAndMissingKey()
+        {
+            Service.Send("Write", "Gone", "1", "false");
+            AssertReply(Service.Send("DeleteKey", "Gone", "false"), "True", "");
+            AssertReply(Service.Send("DeleteKey", "Gone", "false"), "False", "");
+            Registry.LocalMachine.DeleteSubKeyTree(External);
+            AssertReply(Service.Send("DeleteKey", "Gone", "true"), "True", "");
+        }
+
+        [Fact]
+        public void CountsThenDeleteSubKeyTreeAndWriteToMissingKey()
+        {
+            Registry.LocalMachine.CreateSubKey(External + @"\Child").Close();
+            Service.Send("Write", "One", "1", "true");
+            Service.Send("Write", "Two", "2", "true");
+            AssertReply(Service.Send("SubKeyCount"), "True", "1");
+            AssertReply(Service.Send("ValueCount"), "True", "2");
+            AssertReply(Service.Send("DeleteSubKeyTree"), "True", "");
+            Assert.Null(Registry.LocalMachine.OpenSubKey(External));
+            AssertReply(Service.Send("SubKeyCount"), "True", "0");
+            AssertReply(Service.Send("ValueCount"), "True", "0");
+            AssertReply(Service.Send("DeleteSubKeyTree"), "True", "");
+            AssertReply(Service.Send("Write", "One", "1", "true"), "False", "");
+        }
+
+        [Fact]
+        public void WriteThenReadComponentSetting()
+        {
+            AssertReply(Service.Send("WriteEvdaZaKey", "Interval", "30"), "True", "");
+            AssertReply(Service.Send("ReadEvdaZaKey", "Interval"), "True", "30");
+            Assert.Equal("30", Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EvriDor\HyperVComponent").GetValue("Interval"));
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\EvriDor");
+            AssertReply(Service.Send("WriteEvdaZaKey", "Interval", "30"), "False", "");
+        }
+
+        [Fact]
+        public void StoppingTheServiceClosesThePort()
+        {
+            service.StopListening();
+            try
+            {
+                Assert.ThrowsAny<SocketException>(() => new TcpClient("127.0.0.1", HCUtils.DefaultServerPort));
+            }
+            finally
+            {
+                service.StartListening();
+            }
+            AssertReply(Service.Send("ValueCount"), "True", "0");
+        }
+    }
+}
