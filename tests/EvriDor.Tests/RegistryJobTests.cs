@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System.Net.Sockets;
-using System.Xml;
 using Xunit;
 
 namespace EvriDor.Tests
@@ -22,12 +21,6 @@ namespace EvriDor.Tests
                 Registry.LocalMachine.CreateSubKey(key).Close();
         }
 
-        static void AssertReply(XmlElement reply, string result, string description)
-        {
-            Assert.Equal(result, reply["result"].InnerText);
-            Assert.Equal(description, reply["description"].InnerText);
-        }
-
         [Fact]
         public void WelcomeThenOneXmlReplyAndClose()
         {
@@ -39,30 +32,30 @@ namespace EvriDor.Tests
         [Fact]
         public void UnknownCommandAndTooFewArgumentsAnswerFalse()
         {
-            AssertReply(Service.Send("Bogus"), "False", "Unknown command: Bogus");
-            AssertReply(Service.Send("Write", "name", "value"), "False", "Too few arguments for Write");
-            AssertReply(Service.Send("Write", "name", "value", "maybe"), "False", "String was not recognized as a valid Boolean.");
+            Service.AssertReply(Service.Send("Bogus"), "False", "Unknown command: Bogus");
+            Service.AssertReply(Service.Send("Write", "name", "value"), "False", "Too few arguments for Write");
+            Service.AssertReply(Service.Send("Write", "name", "value", "maybe"), "False", "String was not recognized as a valid Boolean.");
         }
 
         [Fact]
         public void WriteThenReadExternalAndGuest()
         {
-            AssertReply(Service.Send("Write", "Name", "external", "true"), "True", "");
-            AssertReply(Service.Send("Write", "Name", "guest", "false"), "True", "");
-            AssertReply(Service.Send("Read", "Name"), "True", "external");
-            AssertReply(Service.Send("Read", "Name", "true"), "True", "external");
-            AssertReply(Service.Send("Read", "Name", "false"), "True", "guest");
-            AssertReply(Service.Send("Read", "Missing", "false"), "True", "");
+            Service.AssertReply(Service.Send("Write", "Name", "external", "true"), "True", "");
+            Service.AssertReply(Service.Send("Write", "Name", "guest", "false"), "True", "");
+            Service.AssertReply(Service.Send("Read", "Name"), "True", "external");
+            Service.AssertReply(Service.Send("Read", "Name", "true"), "True", "external");
+            Service.AssertReply(Service.Send("Read", "Name", "false"), "True", "guest");
+            Service.AssertReply(Service.Send("Read", "Missing", "false"), "True", "");
         }
 
         [Fact]
         public void DeleteKeyOfPresentMissingValueAndMissingKey()
         {
             Service.Send("Write", "Gone", "1", "false");
-            AssertReply(Service.Send("DeleteKey", "Gone", "false"), "True", "");
-            AssertReply(Service.Send("DeleteKey", "Gone", "false"), "False", "");
+            Service.AssertReply(Service.Send("DeleteKey", "Gone", "false"), "True", "");
+            Service.AssertReply(Service.Send("DeleteKey", "Gone", "false"), "False", "");
             Registry.LocalMachine.DeleteSubKeyTree(External);
-            AssertReply(Service.Send("DeleteKey", "Gone", "true"), "True", "");
+            Service.AssertReply(Service.Send("DeleteKey", "Gone", "true"), "True", "");
         }
 
         [Fact]
@@ -71,24 +64,24 @@ namespace EvriDor.Tests
             Registry.LocalMachine.CreateSubKey(External + @"\Child").Close();
             Service.Send("Write", "One", "1", "true");
             Service.Send("Write", "Two", "2", "true");
-            AssertReply(Service.Send("SubKeyCount"), "True", "1");
-            AssertReply(Service.Send("ValueCount"), "True", "2");
-            AssertReply(Service.Send("DeleteSubKeyTree"), "True", "");
+            Service.AssertReply(Service.Send("SubKeyCount"), "True", "1");
+            Service.AssertReply(Service.Send("ValueCount"), "True", "2");
+            Service.AssertReply(Service.Send("DeleteSubKeyTree"), "True", "");
             Assert.Null(Registry.LocalMachine.OpenSubKey(External));
-            AssertReply(Service.Send("SubKeyCount"), "True", "0");
-            AssertReply(Service.Send("ValueCount"), "True", "0");
-            AssertReply(Service.Send("DeleteSubKeyTree"), "True", "");
-            AssertReply(Service.Send("Write", "One", "1", "true"), "False", "");
+            Service.AssertReply(Service.Send("SubKeyCount"), "True", "0");
+            Service.AssertReply(Service.Send("ValueCount"), "True", "0");
+            Service.AssertReply(Service.Send("DeleteSubKeyTree"), "True", "");
+            Service.AssertReply(Service.Send("Write", "One", "1", "true"), "False", "");
         }
 
         [Fact]
         public void WriteThenReadComponentSetting()
         {
-            AssertReply(Service.Send("WriteEvdaZaKey", "Interval", "30"), "True", "");
-            AssertReply(Service.Send("ReadEvdaZaKey", "Interval"), "True", "30");
+            Service.AssertReply(Service.Send("WriteEvdaZaKey", "Interval", "30"), "True", "");
+            Service.AssertReply(Service.Send("ReadEvdaZaKey", "Interval"), "True", "30");
             Assert.Equal("30", Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EvriDor\HyperVComponent").GetValue("Interval"));
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\EvriDor");
-            AssertReply(Service.Send("WriteEvdaZaKey", "Interval", "30"), "False", "");
+            Service.AssertReply(Service.Send("WriteEvdaZaKey", "Interval", "30"), "False", "");
         }
 
         [Fact]
@@ -103,7 +96,7 @@ namespace EvriDor.Tests
             {
                 service.StartListening();
             }
-            AssertReply(Service.Send("ValueCount"), "True", "0");
+            Service.AssertReply(Service.Send("ValueCount"), "True", "0");
         }
     }
 }

@@ -61,6 +61,12 @@ namespace EvriDor.Tests
             reply.LoadXml(text.Substring(14, text.Length - 19));
             return reply.DocumentElement;
         }
+
+        public static void AssertReply(XmlElement reply, string result, string description)
+        {
+            Assert.Equal(result, reply["result"].InnerText);
+            Assert.Equal(description, reply["description"].InnerText);
+        }
     }
 
     [CollectionDefinition("service")]
