@@ -36,11 +36,12 @@ namespace EvriDor.Tests
         protected override void Dispose(bool disposing)
         {
             StopListening();
-            Directory.Delete(registry, true);
+            if (Directory.Exists(registry))
+                Directory.Delete(registry, true);
             base.Dispose(disposing);
         }
 
-        // Sends one command, its lines joined as the protocol asks, and returns the XML reply.
+        // Sends one command and returns all that the server writes before it closes.
         public static string Exchange(string command)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", HCUtils.DefaultServerPort))
@@ -52,6 +53,7 @@ namespace EvriDor.Tests
             }
         }
 
+        // Sends the lines of one command and returns the XML reply.
         public static XmlElement Send(params string[] lines)
         {
             string text = Exchange(string.Join("\r\n", lines));
