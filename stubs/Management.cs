@@ -90,7 +90,13 @@ namespace System.Management
             foreach (XmlAttribute property in instance.Attributes)
                 this[property.Name] = property.Value;
             foreach (XmlElement item in instance.SelectNodes("*"))
-                this[item.Name] = instance.SelectNodes(item.Name).Cast<XmlElement>().Select(e => e.InnerText).ToArray();
+                if (this[item.Name] == null)
+                    this[item.Name] = Values(instance, item.Name);
+        }
+
+        static string[] Values(XmlElement instance, string property)
+        {
+            return instance.SelectNodes(property).Cast<XmlElement>().Select(e => e.InnerText).ToArray();
         }
 
         // Binds the local computer system, Win32_ComputerSystem.Name='<this machine>'.
@@ -154,8 +160,8 @@ namespace System.Management
                     if (addresses.Any(a => !IPAddress.TryParse(a, out parsed) || parsed.AddressFamily != AddressFamily.InterNetwork))
                         return 70;
                     // EnableStatic sets the IPv4 addresses; the IPv6 ones and their prefixes stay.
-                    string[] currentAddresses = (string[])this["IPAddress"] ?? new string[0];
-                    string[] currentMasks = (string[])this["IPSubnet"] ?? new string[0];
+                    string[] currentAddresses = Values(instance, "IPAddress");
+                    string[] currentMasks = Values(instance, "IPSubnet");
                     int[] ipv6 = Enumerable.Range(0, currentAddresses.Length).Where(i => currentAddresses[i].Contains(":")).ToArray();
                     Replace(instance, "IPAddress", addresses.Concat(ipv6.Select(i => currentAddresses[i])).ToArray());
                     Replace(instance, "IPSubnet", masks.Concat(ipv6.Select(i => currentMasks[i])).ToArray());
