@@ -47,8 +47,7 @@ namespace EvdaZa
             try
             {
                 // stops service
-                ServiceController sc = new ServiceController("EvdaZa");
-
+                using (ServiceController sc = new ServiceController("EvdaZa"))
                 if (sc != null)
                 {
 

@@ -1,16 +1,27 @@
 using System;
 using System.Diagnostics;
+using System.Net;
 
 namespace EvriDor
 {
     /// <summary>
     /// Settings and helpers shared by the server and the network settings: the port the service
-    /// listens on and the broadcast-mask workaround for older Windows versions.
+    /// listens on, the callers it serves and the broadcast-mask workaround for older Windows versions.
     /// </summary>
     public class HCUtils
     {
         public const int DefaultServerPort = 9753;
         public const string BroadCastSubnetMask = "255.255.255.255";
+
+        // Only the addresses in the comma-separated AllowedClients value of the component's key may
+        // send commands; while it is not set, only this machine.
+        public static bool IsAllowedClient(IPAddress caller)
+        {
+            string allowed = new RegistryEntry().ReadEvdaZaKey("AllowedClients");
+            if (allowed == "")
+                allowed = IPAddress.Loopback.ToString();
+            return Array.Exists(allowed.Split(','), address => address.Trim() == caller.ToString());
+        }
 
         public static bool IsWindowOS()
         {

@@ -97,6 +97,7 @@ namespace EvriDor
                 {
                     int ret = Marshal.GetLastWin32Error();
                     CloseHandle(hToken);
+                    hToken = IntPtr.Zero;
                     szError = "DuplicateToken() failed with error code: " + ret + "\r\n";
                     return null;
                 }

@@ -196,8 +196,8 @@ namespace EvriDor
                         // Gateways first
                         setGateway = adapter.GetMethodParameters("SetGateways");
                         setGateway["DefaultIPGateway"] = szGateways;
-                        // A single metric of 1 is supplied however many gateways are given.
-                        setGateway["GatewayCostMetric"] = new Int32[1] { 1 };
+                        // Each gateway is given a metric of 1.
+                        setGateway["GatewayCostMetric"] = Array.ConvertAll(szGateways, gateway => 1);
                         setGateway = adapter.InvokeMethod("SetGateways", setGateway, null);
 
                         /***************************************

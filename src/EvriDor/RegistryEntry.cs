@@ -22,14 +22,14 @@ namespace EvriDor
             // Open a subKey as read-only
             try
             {
-                // external selects the External key, otherwise Guest. A missing subkey or value
-                // throws inside the try, so the caller gets an empty string instead of an
-                // exception.
+                // external selects the External key, otherwise Guest. A missing subkey throws inside
+                // the try and a missing value reads as empty, so the caller gets an empty string
+                // instead of an exception.
                 string sk1 = subKeyExternal;
                 if (!external) sk1 = subKeyGeust;
                 RegistryKey sk2 = rk.OpenSubKey(sk1);
                 // If the RegistrySubKey doesn't exist -> (null)
-                string s = sk2.GetValue(KeyName).ToString();
+                string s = sk2.GetValue(KeyName, "").ToString();
                 sk2.Close();
                 rk.Close();
                 return s;
@@ -49,7 +49,7 @@ namespace EvriDor
                 // Always reads from the External key.
                 RegistryKey sk2 = rk.OpenSubKey(subKeyExternal);
                 // If the RegistrySubKey doesn't exist -> (null)
-                string s = sk2.GetValue(KeyName).ToString();
+                string s = sk2.GetValue(KeyName, "").ToString();
                 sk2.Close();
                 rk.Close();
                 return s;
@@ -100,8 +100,7 @@ namespace EvriDor
                 // A missing subkey counts as success, but a missing value makes DeleteValue throw
                 // and returns false.
                 if (sk1 == null) return true; //key doesn't exists
-                sk1.DeleteValue(KeyName);
-                sk1.Close();
+                using (sk1) sk1.DeleteValue(KeyName);
                 rk.Close();
                 return true;
             }
@@ -120,7 +119,11 @@ namespace EvriDor
                 RegistryKey sk1 = rk.OpenSubKey(subKeyExternal);
                 // Removes the whole External key and everything below it. The Guest and component
                 // keys are left alone.
-                if (sk1 != null) rk.DeleteSubKeyTree(subKeyExternal);
+                if (sk1 != null)
+                {
+                    sk1.Close();
+                    rk.DeleteSubKeyTree(subKeyExternal);
+                }
                 return true;
             }
             catch (Exception e)
@@ -135,7 +138,7 @@ namespace EvriDor
             {
                 RegistryKey rk = baseRegistryKey;
                 RegistryKey sk1 = rk.OpenSubKey(subKeyExternal);
-                if (sk1 != null) return sk1.SubKeyCount;
+                if (sk1 != null) using (sk1) return sk1.SubKeyCount;
                 // Zero is returned both for a missing key and when reading it fails.
                 return 0;
             }
@@ -151,7 +154,7 @@ namespace EvriDor
             {
                 RegistryKey rk = baseRegistryKey;
                 RegistryKey sk1 = rk.OpenSubKey(subKeyExternal);
-                if (sk1 != null) return sk1.ValueCount;
+                if (sk1 != null) using (sk1) return sk1.ValueCount;
                 // Same zero-for-missing rule as SubKeyCount.
                 return 0;
             }
@@ -181,7 +184,7 @@ namespace EvriDor
                 string sk1 = subKeyHC;
                 RegistryKey sk2 = rk.OpenSubKey(sk1);
                 // If the RegistrySubKey doesn't exist -> (null)
-                string s = sk2.GetValue(keyName).ToString();
+                string s = sk2.GetValue(keyName, "").ToString();
                 sk2.Close();
                 rk.Close();
                 return s;

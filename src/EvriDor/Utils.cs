@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Management;
 using System.Collections;
+using System.Collections.Generic;
 using System.Threading;
 using System.Xml;
 using System.Text;
@@ -16,7 +17,7 @@ namespace EvriDor
 
         TcpListener serverSocket ;
 
-        ArrayList clientLists = new ArrayList();
+        List<ClientHandler> clientLists = new List<ClientHandler>();
         Thread _socketServerThread;
         bool _stopServer = false;
         bool _serverStarted = false;
@@ -56,7 +57,11 @@ namespace EvriDor
 
                     ClientHandler ch = new ClientHandler();
                     ch.startClient(clientSocket , Convert.ToString(clientNo));
-                    clientLists.Add(ch);
+                    lock (clientLists)
+                    {
+                        clientLists.RemoveAll(handler => handler.Finished);
+                        clientLists.Add(ch);
+                    }
                 }
                 clientSocket.Close();
                 serverSocket.Stop();
@@ -72,6 +77,7 @@ namespace EvriDor
         {
             if (_serverStarted)
             {
+                lock (clientLists)
                 if (clientLists.Count > 0)
                 {
                     foreach (object ch in clientLists)
@@ -134,6 +140,8 @@ namespace EvriDor
 
             try
             {
+                if (!HCUtils.IsAllowedClient(((IPEndPoint)clientSocket.Client.RemoteEndPoint).Address))
+                    return;
                 NetworkStream networkStream = clientSocket.GetStream();
 
                 string str = CreateMessageToSend("connect", true, "1", "welcome");
@@ -146,13 +154,15 @@ namespace EvriDor
                 networkStream.Flush(); 
 
                 bool endData = false;
+                Decoder utf8 = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesFrom.Length)];
                 
 				do
                 {
 
                     byteCount = networkStream.Read(bytesFrom, 0, 1023);
                     bytesFrom[byteCount] = 0;
-                    Data += System.Text.Encoding.UTF8.GetString(bytesFrom);
+                    Data += new string(chars, 0, utf8.GetChars(bytesFrom, 0, byteCount, chars, 0));
 
                     int index = -1;
 
@@ -189,17 +199,20 @@ namespace EvriDor
                     str = CreateMessageToSend("command-result", result, result == true ? "1" : "0", res);
 
                     str = str + "\r\n" + "." + "\r\n";
-                    sendBytes = System.Text.Encoding.ASCII.GetBytes(str);
+                    sendBytes = System.Text.Encoding.UTF8.GetBytes(str);
                     networkStream.Write(sendBytes, 0, sendBytes.Length);
                     networkStream.Flush();
                 }
-                clientSocket.Close();
 
 
             }
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                clientSocket.Close();
             }
         }
 		
@@ -213,6 +226,11 @@ namespace EvriDor
             xmlEngine.AddNode("description", description, ref feed);
             
             return feed.OuterXml;
+        }
+
+        public bool Finished
+        {
+            get { return !ctThread.IsAlive; }
         }
 
         //

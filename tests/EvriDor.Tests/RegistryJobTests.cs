@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.IO;
 using System.Net.Sockets;
 using Xunit;
 
@@ -9,9 +10,6 @@ namespace EvriDor.Tests
     {
         const string External = @"SOFTWARE\Microsoft\Virtual Machine\External";
         readonly Service service;
-
-        // A call that fails leaves its key open, and Mono's registry still finds an open key
-        // after it is deleted: such calls go to the Guest key, which no test deletes.
 
         // The integration services and setup create these keys on a real guest.
         public RegistryJobTests(Service service)
@@ -27,6 +25,28 @@ namespace EvriDor.Tests
             string text = Service.Exchange("ValueCount");
             Assert.StartsWith("connected\r\n.\r\n<Command><action>command-result</action><result>True</result><hc-error-number>1</hc-error-number><description>", text);
             Assert.EndsWith("</description></Command>\r\n.\r\n", text);
+        }
+
+        [Fact]
+        public void OnlyAllowedCallersAreServed()
+        {
+            RegistryKey component = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EvriDor\HyperVComponent", true);
+            try
+            {
+                component.SetValue("AllowedClients", "192.0.2.1");
+                using (TcpClient client = new TcpClient("127.0.0.1", HCUtils.DefaultServerPort))
+                {
+                    client.ReceiveTimeout = 2000;
+                    Assert.Equal("", new StreamReader(client.GetStream()).ReadToEnd());
+                }
+                component.SetValue("AllowedClients", "192.0.2.1, 127.0.0.1");
+                Service.AssertReply(Service.Send("ValueCount"), "True", "0");
+            }
+            finally
+            {
+                component.DeleteValue("AllowedClients");
+                component.Close();
+            }
         }
 
         [Fact]
@@ -46,6 +66,8 @@ namespace EvriDor.Tests
             Service.AssertReply(Service.Send("Read", "Name", "true"), "True", "external");
             Service.AssertReply(Service.Send("Read", "Name", "false"), "True", "guest");
             Service.AssertReply(Service.Send("Read", "Missing", "false"), "True", "");
+            Service.AssertReply(Service.Send("Write", "City", "Zürich", "true"), "True", "");
+            Service.AssertReply(Service.Send("Read", "City"), "True", "Zürich");
         }
 
         [Fact]

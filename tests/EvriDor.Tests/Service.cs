@@ -47,9 +47,9 @@ namespace EvriDor.Tests
             using (TcpClient client = new TcpClient("127.0.0.1", HCUtils.DefaultServerPort))
             {
                 NetworkStream stream = client.GetStream();
-                byte[] bytes = Encoding.ASCII.GetBytes(command + "\r\n.\r\n");
+                byte[] bytes = Encoding.UTF8.GetBytes(command + "\r\n.\r\n");
                 stream.Write(bytes, 0, bytes.Length);
-                return new StreamReader(stream, Encoding.ASCII).ReadToEnd();
+                return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             }
         }
 
