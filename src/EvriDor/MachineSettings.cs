@@ -107,8 +107,8 @@ namespace EvriDor
             ArrayList nicNames = new ArrayList();
             foreach (ManagementObject adapter in adapters)
             {
-                string wmiobj = adapter["Caption"].ToString();
-                nicNames.Add(wmiobj);
+                string caption = adapter["Caption"].ToString();
+                nicNames.Add(caption);
             }
             return nicNames;
         }
@@ -128,11 +128,11 @@ namespace EvriDor
 
             foreach (ManagementObject adapter in adapters)
             {
-                string wmiobj = adapter["Caption"].ToString();
+                string caption = adapter["Caption"].ToString();
 
                 // Matches by substring, so a partial name selects the first IP-enabled adapter
                 // whose caption contains it.
-                if (wmiobj.Contains(szPhysicalNICName))
+                if (caption.Contains(szPhysicalNICName))
                 {
 
                     // IPAddress and IPSubnet are parallel: element i of one pairs with element i
@@ -177,13 +177,13 @@ namespace EvriDor
             {
                 foreach (ManagementObject adapter in adapters)
                 {
-                    string wmiobj = adapter["Caption"].ToString();
+                    string caption = adapter["Caption"].ToString();
                     string interfaceIndex = adapter["InterfaceIndex"].ToString();
                     int ifc = -1;
                     // The interface index is needed later to add broadcast-mask addresses outside
                     // EnableStatic. It stays -1 if it does not parse.
                     Int32.TryParse(interfaceIndex, out ifc);
-                    if (wmiobj.Contains(szPhysicalNICName))
+                    if (caption.Contains(szPhysicalNICName))
                     {
                         ManagementBaseObject newIP = null;
                         ManagementBaseObject setGateway = null;
@@ -267,13 +267,13 @@ namespace EvriDor
             {
                 foreach (ManagementObject adapter in adapters)
                 {
-                    string wmiobj = adapter["Caption"].ToString();
+                    string caption = adapter["Caption"].ToString();
                     //Retreivinf index of current network id
                     string interfaceIndex = adapter["InterfaceIndex"].ToString();
                     int iface = -1;
                     Int32.TryParse(interfaceIndex, out iface);
                     //Checking with whether current NIC match with the NIC we need to chnage
-                    if (wmiobj.Contains(physicalNICName))
+                    if (caption.Contains(physicalNICName))
                     {
                         int i = 0;
                         string[] currentIPs = (string[])adapter["IPAddress"];
@@ -393,11 +393,11 @@ namespace EvriDor
             {
                 foreach (ManagementObject adapter in adapters)
                 {
-                    string wmiobj = adapter["Caption"].ToString();
+                    string caption = adapter["Caption"].ToString();
                     string interfaceIndex = adapter["InterfaceIndex"].ToString();
                     int iface = -1;
                     Int32.TryParse(interfaceIndex, out iface);
-                    if (wmiobj.Contains(physicalNICName))
+                    if (caption.Contains(physicalNICName))
                     {
                         int i = 0;
                         int currentIPCount = 0;

@@ -11,7 +11,7 @@ namespace EvriDor
     {
         private bool showError = false;
         string subKeyExternal = @"SOFTWARE\Microsoft\Virtual Machine\External\";
-        string subKeyGeust = @"SOFTWARE\Microsoft\Virtual Machine\Guest\";
+        string subKeyGuest = @"SOFTWARE\Microsoft\Virtual Machine\Guest\";
         string subKeyHC = @"SOFTWARE\EvriDor\HyperVComponent";
         RegistryKey baseRegistryKey = Registry.LocalMachine;
 
@@ -26,7 +26,7 @@ namespace EvriDor
                 // the try and a missing value reads as empty, so the caller gets an empty string
                 // instead of an exception.
                 string sk1 = subKeyExternal;
-                if (!external) sk1 = subKeyGeust;
+                if (!external) sk1 = subKeyGuest;
                 RegistryKey sk2 = rk.OpenSubKey(sk1);
                 // If the RegistrySubKey doesn't exist -> (null)
                 string s = sk2.GetValue(KeyName, "").ToString();
@@ -70,7 +70,7 @@ namespace EvriDor
                 if (external)
                     sk1 = rk.OpenSubKey(subKeyExternal, true);
                 else
-                    sk1 = rk.OpenSubKey(subKeyGeust, true);
+                    sk1 = rk.OpenSubKey(subKeyGuest, true);
                 // OpenSubKey does not create the key, so writing to a missing subkey throws and
                 // returns false.
                 sk1.SetValue(KeyName, Value);
@@ -95,7 +95,7 @@ namespace EvriDor
                 if (external)
                     sk1 = rk.OpenSubKey(subKeyExternal, true);
                 else
-                    sk1 = rk.OpenSubKey(subKeyGeust, true);
+                    sk1 = rk.OpenSubKey(subKeyGuest, true);
 
                 // A missing subkey counts as success, but a missing value makes DeleteValue throw
                 // and returns false.

@@ -110,17 +110,17 @@ namespace EvriDor
 		//
         // Client Number
         //
-        String clNo;
+        String clientNo;
 		
 		//
         //  Thread to perform action
         //
 		 Thread ctThread;
 
-		public void startClient(TcpClient inClientSocket, String clineNo)
+		public void startClient(TcpClient inClientSocket, String clientNo)
         {
             this.clientSocket = inClientSocket;
-            this.clNo = clineNo;
+            this.clientNo = clientNo;
             ctThread = new Thread(ProcessClient);
             ctThread.Start();
         }
