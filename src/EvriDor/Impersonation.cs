@@ -15,7 +15,6 @@ namespace EvriDor
         /// </summary>
         private const int LOGON32_LOGON_INTERACTIVE = 2;
         private const int LOGON32_PROVIDER_DEFAULT = 0;
-        private const int SECURITY_IMPERSONATION_LEVEL_SecurityImpersonation = 2;
 
         private WindowsImpersonationContext newUser;
         public string szError = string.Empty;
@@ -44,19 +43,15 @@ namespace EvriDor
         /// </summary>
         public WindowsImpersonationContext ImpersonateUser(string szUsername, string szDomain, string szPassword)
         {
-            IntPtr hToken = new System.IntPtr(0);
-            IntPtr hDupedToken = new System.IntPtr(0);
-
-            hToken = IntPtr.Zero;
-            hDupedToken = IntPtr.Zero;
+            IntPtr hToken = IntPtr.Zero;
+            IntPtr hDupedToken = IntPtr.Zero;
 
             if (szDomain == "")
             {
                 string domainUser = szUsername;
                 if (domainUser.IndexOf("\\") != -1)
                 {
-                    string[] parts = new string[2];
-                    parts = domainUser.Split(new char[] { '\\' });
+                    string[] parts = domainUser.Split(new char[] { '\\' });
                     szDomain = parts[0];
                     szUsername = parts[1];
                 }
@@ -68,8 +63,7 @@ namespace EvriDor
                     domainUser = WindowsIdentity.GetCurrent().Name;
                     if (domainUser.IndexOf("\\") != -1)
                     {
-                        string[] parts = new string[2];
-                        parts = domainUser.Split(new char[] { '\\' });
+                        string[] parts = domainUser.Split(new char[] { '\\' });
                         szDomain = parts[0];
                     }
                 } 
@@ -92,7 +86,7 @@ namespace EvriDor
                     return null;
                 }
 
-                bool retVal = DuplicateToken(hToken, SECURITY_IMPERSONATION_LEVEL_SecurityImpersonation, ref hDupedToken);
+                bool retVal = DuplicateToken(hToken, (int)SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation, ref hDupedToken);
                 if (false == retVal)
                 {
                     int ret = Marshal.GetLastWin32Error();
