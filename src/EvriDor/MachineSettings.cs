@@ -36,8 +36,6 @@ namespace EvriDor
        
         public void restartComputer()
         {
-            ManagementBaseObject results = null;
-
             //Reboot the machine 
             ManagementClass os_class = new ManagementClass("Win32_OperatingSystem");
             // EnablePrivileges must be set before Win32Shutdown is invoked, or the call runs
@@ -64,7 +62,7 @@ namespace EvriDor
             {
                 // A single operating system instance is expected. No outcome is reported to the
                 // caller.
-                results = os.InvokeMethod("Win32Shutdown", os_params, null);
+                os.InvokeMethod("Win32Shutdown", os_params, null);
             }
         }
 
@@ -83,7 +81,7 @@ namespace EvriDor
                 string userPath = "WinNT://" + System.Environment.MachineName + "/" + szUserName;
                 using (DirectoryEntry ent = new DirectoryEntry(userPath))
                 {
-                    object res = ent.Invoke("SetPassword", new object[] { szNewPassword });
+                    ent.Invoke("SetPassword", new object[] { szNewPassword });
                     ent.CommitChanges();
                 }
             }
@@ -187,7 +185,6 @@ namespace EvriDor
                     {
                         ManagementBaseObject newIP = null;
                         ManagementBaseObject setGateway = null;
-                        ManagementBaseObject enableStatic = null;
                         ManagementBaseObject newDNS = null;
                         // Tell management objects to set the DNS servers for this NIC
                         newDNS = adapter.GetMethodParameters("SetDNSServerSearchOrder");
@@ -222,7 +219,7 @@ namespace EvriDor
                         newIP = adapter.GetMethodParameters("EnableStatic");
                         newIP["IPAddress"] = szIPAddresses;
                         newIP["SubnetMask"] = szSubnets;
-                        enableStatic = adapter.InvokeMethod("EnableStatic", newIP, null);
+                        adapter.InvokeMethod("EnableStatic", newIP, null);
 
                         // for Win2003 and windows 2000 adding secondary ipaddress to Broadcast (255.255.255.255) netowrk id
                         if (broadcastIPs != null && broadcastIPs.Count > 0)
@@ -280,8 +277,8 @@ namespace EvriDor
                         string[] currentSubnets = (string[])adapter["IPSubnet"];
                         int currentIPCount = 0;
                         //Keep existing networkconfiguration in here
-                        System.Collections.Generic.List<string> existingIPAddressList = new System.Collections.Generic.List<string>();
-                        System.Collections.Generic.List<string> existingSubnetList = new System.Collections.Generic.List<string>();
+                        List<string> existingIPAddressList = new List<string>();
+                        List<string> existingSubnetList = new List<string>();
 
                         /***************************************
                         *  Retreiving existing addresses
@@ -293,9 +290,8 @@ namespace EvriDor
                         {
                             if (!string.IsNullOrEmpty(currentIPs[i]) && !string.IsNullOrEmpty(currentSubnets[i]))
                             {
-                                string szIP = currentIPs[i];
                                 System.Net.IPAddress ip;
-                                if (System.Net.IPAddress.TryParse(szIP, out ip)) //Filter if its ipv4 only we are interested in that.
+                                if (System.Net.IPAddress.TryParse(currentIPs[i], out ip)) //Filter if its ipv4 only we are interested in that.
                                 {
                                     if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                                     {
@@ -349,11 +345,10 @@ namespace EvriDor
                             }
 
                             ManagementBaseObject newIP = null;
-                            ManagementBaseObject enableStatic = null;
                             newIP = adapter.GetMethodParameters("EnableStatic");
                             newIP["IPAddress"] = existingIPAddressList.ToArray();
                             newIP["SubnetMask"] = existingSubnetList.ToArray();
-                            enableStatic = adapter.InvokeMethod("EnableStatic", newIP, null);
+                            adapter.InvokeMethod("EnableStatic", newIP, null);
 
                             // for Win2003 and windows 2000 adding secondary ipaddress to Broadcast (255.255.255.255) netowrk id
                             if (netConfigArrayList.Count > 0)
@@ -403,16 +398,15 @@ namespace EvriDor
                         int currentIPCount = 0;
                         string[] currentIPs = (string[])adapter["IPAddress"];
                         string[] currentSubnets = (string[])adapter["IPSubnet"];
-                        System.Collections.Generic.List<string> existingIPAddressList = new System.Collections.Generic.List<string>();
-                        System.Collections.Generic.List<string> existingSubnetList = new System.Collections.Generic.List<string>();
+                        List<string> existingIPAddressList = new List<string>();
+                        List<string> existingSubnetList = new List<string>();
                         i = 0;
                         for (; i < currentIPs.Length; i++)
                         {
                             if (!string.IsNullOrEmpty(currentIPs[i]) && !string.IsNullOrEmpty(currentSubnets[i]))
                             {
-                                string szIP = currentIPs[i];
                                 System.Net.IPAddress ip;
-                                if (System.Net.IPAddress.TryParse(szIP, out ip)) //Filter if its ipv4 only we are interested in that.
+                                if (System.Net.IPAddress.TryParse(currentIPs[i], out ip)) //Filter if its ipv4 only we are interested in that.
                                 {
                                     if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                                     {
@@ -427,7 +421,7 @@ namespace EvriDor
                         i = 0;
                         for (; i < ipAddressToDelete.Length; i++)
                         {
-                            if (!string.IsNullOrEmpty(ipAddressToDelete[i]) && !string.IsNullOrEmpty(ipAddressToDelete[i]))
+                            if (!string.IsNullOrEmpty(ipAddressToDelete[i]))
                             {
                                 if (existingIPAddressList.Contains(ipAddressToDelete[i]))
                                 {

@@ -181,8 +181,7 @@ namespace EvriDor
             // Open a subKey as read-only
             try
             {
-                string sk1 = subKeyHC;
-                RegistryKey sk2 = rk.OpenSubKey(sk1);
+                RegistryKey sk2 = rk.OpenSubKey(subKeyHC);
                 // If the RegistrySubKey doesn't exist -> (null)
                 string s = sk2.GetValue(keyName, "").ToString();
                 sk2.Close();

@@ -80,12 +80,11 @@ namespace EvriDor
                 lock (clientLists)
                 if (clientLists.Count > 0)
                 {
-                    foreach (object ch in clientLists)
+                    foreach (ClientHandler ch in clientLists)
                     {
                         if( ch != null)
                         {
-                            ClientHandler ch1 = (ClientHandler)ch;
-                            ch1.stopClient();
+                            ch.stopClient();
                         }
                     }
 
