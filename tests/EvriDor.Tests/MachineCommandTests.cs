@@ -10,12 +10,12 @@ namespace EvriDor.Tests
 {
     // Each test runs on its own copy of the sample machine that stubs/ stands in for.
     [Collection("service")]
-    public class MachineJobTests : IDisposable
+    public class MachineCommandTests : IDisposable
     {
         const string Second = "Adapter #2";
         readonly string machineFile = Path.GetTempFileName();
 
-        public MachineJobTests()
+        public MachineCommandTests()
         {
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine.xml"), machineFile, true);
             Environment.SetEnvironmentVariable("EVRIDOR_MACHINE", machineFile);

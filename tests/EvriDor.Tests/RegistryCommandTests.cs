@@ -6,13 +6,13 @@ using Xunit;
 namespace EvriDor.Tests
 {
     [Collection("service")]
-    public class RegistryJobTests
+    public class RegistryCommandTests
     {
         const string External = @"SOFTWARE\Microsoft\Virtual Machine\External";
         readonly Service service;
 
         // The integration services and setup create these keys on a real guest.
-        public RegistryJobTests(Service service)
+        public RegistryCommandTests(Service service)
         {
             this.service = service;
             foreach (string key in new[] { External, @"SOFTWARE\Microsoft\Virtual Machine\Guest", @"SOFTWARE\EvriDor\HyperVComponent" })
