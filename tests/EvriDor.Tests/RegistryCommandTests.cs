@@ -40,7 +40,7 @@ namespace EvriDor.Tests
                     Assert.Equal("", new StreamReader(client.GetStream()).ReadToEnd());
                 }
                 component.SetValue("AllowedClients", "192.0.2.1, 127.0.0.1");
-                Service.AssertReply(Service.Send("ValueCount"), "True", "0");
+                Service.AssertReply(Service.Send("ReadEvdaZaKey", "AllowedClients"), "True", "192.0.2.1, 127.0.0.1");
             }
             finally
             {
@@ -83,6 +83,7 @@ namespace EvriDor.Tests
         [Fact]
         public void CountsThenDeleteSubKeyTreeAndWriteToMissingKey()
         {
+            Registry.LocalMachine.DeleteSubKeyTree(External, false);
             Registry.LocalMachine.CreateSubKey(External + @"\Child").Close();
             Service.Send("Write", "One", "1", "true");
             Service.Send("Write", "Two", "2", "true");
@@ -118,7 +119,7 @@ namespace EvriDor.Tests
             {
                 service.StartListening();
             }
-            Service.AssertReply(Service.Send("ValueCount"), "True", "0");
+            Service.AssertReply(Service.Send("Bogus"), "False", "Unknown command: Bogus");
         }
     }
 }
