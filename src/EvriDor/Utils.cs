@@ -160,7 +160,6 @@ namespace EvriDor
                 {
 
                     byteCount = networkStream.Read(bytesFrom, 0, 1023);
-                    bytesFrom[byteCount] = 0;
                     Data += new string(chars, 0, utf8.GetChars(bytesFrom, 0, byteCount, chars, 0));
 
                     int index = -1;
